@@ -1,0 +1,13 @@
+using EVVOLOR.Base.Tests;
+
+namespace EVVOLOR.Base.Interfaces
+{
+
+    public interface IProductConfigurationReader
+    {
+        /// <summary>
+        /// Builds a ProductConfiguration from the named file.
+        /// </summary>
+        ProductConfiguration Reader(string filename);
+    }
+}
