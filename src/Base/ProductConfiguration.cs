@@ -79,7 +79,7 @@ namespace EVVOLOR.Base
                             }
                             else
                             {
-                                errors.Add(Resources.Error_UnknownCommand + command.Execute);
+                                errors.Add(string.Format(Resources.Error_UnknownCommand, command.Execute));
                             }
                         }
                     }

@@ -309,7 +309,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Allowable Framework {0} version {1} is not installed, but &quot;{2}&quot; is installed..
+        ///   Looks up a localized string similar to Allowable Framework version {0} is installed..
         /// </summary>
         public static string TestResult_AllowedFrameworkIsInstalled {
             get {
@@ -354,7 +354,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Disk size &quot;{0}&quot; corresponds to requirement {1} {2} Gb..
+        ///   Looks up a localized string similar to Disk size &quot;{0}&quot; corresponds to requirement..
         /// </summary>
         public static string TestResult_DiskSizeCorrespondsRequirement {
             get {
@@ -363,7 +363,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Disk size &quot;{0}&quot; does not corresponds to requirement {1} {2} Gb..
+        ///   Looks up a localized string similar to Disk size &quot;{0}&quot; does not corresponds to requirement..
         /// </summary>
         public static string TestResult_DiskSizeDoesNotCorrespondsRequirement {
             get {
@@ -372,7 +372,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Drive type &quot;{0}&quot; corresponds to requirement &quot;{1}&quot;..
+        ///   Looks up a localized string similar to Drive type &quot;{0}&quot; corresponds to requirement..
         /// </summary>
         public static string TestResult_DriveTypeCorrespondsRequirement {
             get {
@@ -381,7 +381,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Drive type &quot;{0}&quot; does not corresponds to requirement &quot;{1}&quot;..
+        ///   Looks up a localized string similar to Drive type &quot;{0}&quot; does not corresponds to requirement..
         /// </summary>
         public static string TestResult_DriveTypeDoesNotCorrespondsRequirement {
             get {
@@ -417,7 +417,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Forbidden Framework {0} version {1} installed..
+        ///   Looks up a localized string similar to Forbidden Framework version {0} installed..
         /// </summary>
         public static string TestResult_ForbiddenFrameworkIsInstalled {
             get {
@@ -426,7 +426,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Free space available on disk {0} Gb corresponds to requirement {1} {2} Gb..
+        ///   Looks up a localized string similar to Free space available on disk {0} corresponds to requirement..
         /// </summary>
         public static string TestResult_FreeSpaceOnDiskCorrespondsRequirement {
             get {
@@ -435,7 +435,7 @@ namespace EVVOLOR.Base.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Free space available on disk {0} Gb does not corresponds to requirement {1} {2} Gb..
+        ///   Looks up a localized string similar to Free space available on disk {0} does not corresponds to requirement..
         /// </summary>
         public static string TestResult_FreeSpaceOnDiskDoesNotCorrespondsRequirement {
             get {

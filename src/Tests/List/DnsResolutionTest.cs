@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using EVVOLOR.Base;
 using EVVOLOR.Base.Core;
-using EVVOLOR.Base.Logger;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 

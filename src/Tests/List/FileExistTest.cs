@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using EVVOLOR.Base;
 using EVVOLOR.Base.Extensions;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
@@ -60,7 +61,7 @@ namespace EVVOLOR.Tests.List
             // True when the observed state matches the expectation, whether that is present or
             // absent.
             var _fileFind = File.Exists(_path) == _result1;
-            _result.TestStatus = _fileFind ? TestStatusEnum.OK : TestStatusEnum.ERROR;
+            _result.TestStatus = _fileFind ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
             // Default message describes the mismatch: expected present reports not found, expected
             // absent reports found.
             var _res1 = "";
@@ -87,7 +88,7 @@ namespace EVVOLOR.Tests.List
             _result.EndDate = DateTime.Now;
             // The path entry is informational only, so its status stays None.
             _result.ParamsResult.Add(new TestParamsResult(_lParams.Name) { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = TestStatusEnum.None, Value = _lParams.Value });
-            _result.ParamsResult.Add(new TestParamsResult("OK") { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = _fileFind ? TestStatusEnum.OK : TestStatusEnum.ERROR, Value = _res1 });
+            _result.ParamsResult.Add(new TestParamsResult("OK") { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = _fileFind ? TestStatusEnum.Successfull : TestStatusEnum.Failed, Value = _res1 });
             return _result;
         }
 

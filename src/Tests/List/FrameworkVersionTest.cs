@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EVVOLOR.Base;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 using Microsoft.Win32;
@@ -62,7 +63,7 @@ namespace EVVOLOR.Tests.List
             }
 
             _result.EndDate = DateTime.Now;
-            _result.TestStatus = !deniedTrue && allowedTrue ? TestStatusEnum.OK : TestStatusEnum.ERROR;
+            _result.TestStatus = !deniedTrue && allowedTrue ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
             return _result;
         }
 
@@ -93,12 +94,12 @@ namespace EVVOLOR.Tests.List
                 allowedResult.EndDate = DateTime.Now;
                 if (allowed)
                 {
-                    allowedResult.TestStatus = versionIsInstalled ? TestStatusEnum.OK : TestStatusEnum.ERROR;
+                    allowedResult.TestStatus = versionIsInstalled ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
                 }
                 else
                 {
                     // For a forbidden list, finding a match is the failure.
-                    allowedResult.TestStatus = !versionIsInstalled ? TestStatusEnum.OK : TestStatusEnum.ERROR;
+                    allowedResult.TestStatus = !versionIsInstalled ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
                 }
                 allowedResult.Value = message;
                 return allowedResult;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Management;
+using EVVOLOR.Base;
 using EVVOLOR.Base.Extensions;
 using EVVOLOR.Base.Tests;
 using Properties = EVVOLOR.Base.Properties;
@@ -95,7 +96,7 @@ namespace EVVOLOR.Tests.List
                             {
                                 StartDate = testResult.StartDate,
                                 EndDate = DateTime.Now,
-                                TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                 Value = string.Format(currentResult ? Properties.Resources.TestResult_DiskFound : Properties.Resources.TestResult_DiskNotFound, drive)
                             });
                             // The overall result starts from the volume match and can only be
@@ -119,7 +120,7 @@ namespace EVVOLOR.Tests.List
                                 {
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
-                                    TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                    TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                     Value = string.Format(currentResult ? Properties.Resources.TestResult_DiskSizeCorrespondsRequirement : Properties.Resources.TestResult_DiskSizeDoesNotCorrespondsRequirement, drive)
                                 });
                                 // Results are ANDed, so once one limit fails, later passes do not
@@ -143,7 +144,7 @@ namespace EVVOLOR.Tests.List
                                 {
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
-                                    TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                    TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                     Value = string.Format(Properties.Resources.TestResult_FileSystemOfDiskIs, drive, fileSystem)
                                 });
                                 if (result)
@@ -167,7 +168,7 @@ namespace EVVOLOR.Tests.List
                                 {
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
-                                    TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                    TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                     Value = string.Format(currentResult ? Properties.Resources.TestResult_FreeSpaceOnDiskCorrespondsRequirement : Properties.Resources.TestResult_FreeSpaceOnDiskDoesNotCorrespondsRequirement, drive)
                                 });
                                 if (result)
@@ -191,7 +192,7 @@ namespace EVVOLOR.Tests.List
                                 {
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
-                                    TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                    TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                     Value = string.Format(currentResult ? Properties.Resources.TestResult_DriveTypeCorrespondsRequirement : Properties.Resources.TestResult_DriveTypeDoesNotCorrespondsRequirement, ((DriveTypeEnum)Int32.Parse(driveType)).GetEnumDescription())
                                 });
                                 if (result)
@@ -214,7 +215,7 @@ namespace EVVOLOR.Tests.List
                                 {
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
-                                    TestStatus = currentResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                                    TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                                     Value = string.Format(currentResult ? Properties.Resources.TestResult_LogicalDiskPartitionSupportsFileBasedCompression : Properties.Resources.TestResult_LogicalDiskPartitionDoesNotSupportFileBasedCompression, drive)
                                 });
                                 if (result)
@@ -226,7 +227,7 @@ namespace EVVOLOR.Tests.List
                             // These are set only inside the matching disk's branch. The block
                             // below covers the case where no disk matched.
                             testResult.EndDate = DateTime.Now;
-                            testResult.TestStatus = result ? TestStatusEnum.Success : TestStatusEnum.Failed;
+                            testResult.TestStatus = result ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
                         }
                     }
                 }
@@ -238,11 +239,11 @@ namespace EVVOLOR.Tests.List
                     {
                         StartDate = testResult.StartDate,
                         EndDate = DateTime.Now,
-                        TestStatus = volumeInfoResult ? TestStatusEnum.Success : TestStatusEnum.Failed,
+                        TestStatus = volumeInfoResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                         Value = string.Format(volumeInfoResult ? Properties.Resources.TestResult_DiskFound : Properties.Resources.TestResult_DiskNotFound, drive)
                     });
                     testResult.EndDate = DateTime.Now;
-                    testResult.TestStatus = result ? TestStatusEnum.Success : TestStatusEnum.Failed;
+                    testResult.TestStatus = result ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
                 }
             }
             catch (ManagementException)

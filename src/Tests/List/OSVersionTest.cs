@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Management;
 using System.Collections.Generic;
+using EVVOLOR.Base;
 using EVVOLOR.Base.Tests;
 using EVVOLOR.Base.Properties;
 

@@ -1,3 +1,4 @@
+using EVVOLOR.Base;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 using System;

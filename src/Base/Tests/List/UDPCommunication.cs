@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Extensions;
 using EVVOLOR.Base.Properties;
-using EVVOLOR.Base.Tests.Status;
 
 namespace EVVOLOR.Base.Tests.List
 {
