@@ -156,9 +156,9 @@ namespace EVVOLOR.Tests.List
                         return result;
                     }
 
-                    // Uses i and not i + 1, so progress stays below 100. For example, with 4
-                    // entries it reports 0, 25, 50, 75.
-                    int percent = (i * 100) / _dnsResolutionParameters.Count;
+                    // Counts the entry just checked, so a run that checks every entry ends at 100.
+                    // For example, with 4 entries it reports 25, 50, 75, 100.
+                    int percent = ((i + 1) * 100) / _dnsResolutionParameters.Count;
                     ChangeProgressPercent(percent);
                 }
 

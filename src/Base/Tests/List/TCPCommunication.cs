@@ -92,14 +92,14 @@ namespace EVVOLOR.Base.Tests.List
             {
                 var client = listener.EndAcceptTcpClient(ar);
 
-                var loops = Parameters.GetInt(LoopsParameter);
+                var loops = Parameters.GetInt(LoopsParameter) ?? 1;
                 var size = Parameters.GetInt(PacketSizeParameter);
 
                 var stream = client.GetStream();
 
-                // Echoes each received packet back, one round per loop; Loops must be set here,
-                // though the slave defaults it to 1.
-                for (var i = 0; i < loops.Value; i++)
+                // Echoes each received packet back, one round per loop; Loops defaults to 1, as on
+                // the slave.
+                for (var i = 0; i < loops; i++)
                 {
                     while (!(stream.CanRead)) ;
 

@@ -66,7 +66,8 @@ namespace EVVOLOR.Base.Tests.List
             _listenerTask = Task.Factory.StartNew(() =>
             {
                 int? port = Parameters.GetInt(PortParameter);
-                int? loops = Parameters.GetInt(LoopsParameter);
+                // Loops defaults to 1 when the parameter is absent, as on the slave.
+                int? loops = Parameters.GetInt(LoopsParameter) ?? 1;
                 int? maxTime = Parameters.GetInt(MaxTimeParameter);
                 bool? isIpv6 = Parameters.GetBool(IpV6Parameter);
                 UdpClient client = null;
