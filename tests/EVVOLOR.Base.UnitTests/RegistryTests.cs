@@ -19,6 +19,13 @@ namespace EVVOLOR.Base.UnitTests
             Registry.CurrentUser.DeleteSubKeyTree(Key, false);
             Registry.LocalMachine.DeleteSubKeyTree(Ndp + @"\v4", false);
             Registry.LocalMachine.DeleteSubKeyTree(Ndp + @"\v3.5", false);
+            using (var ndp = Registry.LocalMachine.OpenSubKey(Ndp))
+            {
+                if (ndp != null && ndp.SubKeyCount == 0)
+                {
+                    Registry.LocalMachine.DeleteSubKey(Ndp);
+                }
+            }
         }
 
         [Fact]
