@@ -38,6 +38,7 @@ namespace EVVOLOR.Base.UnitTests
             Assert.Equal(TestStatusEnum.Successfull, result.TestStatus);
             Assert.Equal(6, result.ParamsResult.Count);
             Assert.All(result.ParamsResult, p => Assert.Equal(TestStatusEnum.Successfull, p.TestStatus));
+            Assert.Equal("File system of disk is \"NTFS\".", result.ParamsResult[2].Value);
             Assert.Equal("Drive type \"Local Disk\" corresponds to requirement.", result.ParamsResult[4].Value);
 
             result = Checks.Slave("CheckHDD", "Volume", "C", "Size", "512001", "FreeSpace", "102400");

@@ -145,7 +145,7 @@ namespace EVVOLOR.Tests.List
                                     StartDate = testResult.StartDate,
                                     EndDate = DateTime.Now,
                                     TestStatus = currentResult ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
-                                    Value = string.Format(Properties.Resources.TestResult_FileSystemOfDiskIs, drive, fileSystem)
+                                    Value = string.Format(Properties.Resources.TestResult_FileSystemOfDiskIs, fileSystem)
                                 });
                                 if (result)
                                 {
