@@ -1,5 +1,4 @@
 using System.Linq;
-using EVVOLOR.Base;
 using EVVOLOR.Base.Tests;
 using Xunit;
 
@@ -25,8 +24,7 @@ namespace EVVOLOR.Base.UnitTests
 
         public static BaseTest Find(string execute, params string[] nameValues)
         {
-            var command = Command(execute, nameValues);
-            return BaseTestHelper.FindTest(command);
+            return BaseTestHelper.FindTest(Command(execute, nameValues));
         }
 
         /// <summary>

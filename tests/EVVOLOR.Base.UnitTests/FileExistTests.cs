@@ -1,4 +1,3 @@
-using System.IO;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 using Xunit;
