@@ -46,9 +46,9 @@ namespace EVVOLOR.Base
             }
             else
             {
-                // Fails when any role has a null or empty name; trimming does not change the
-                // count, so a blank name of spaces passes.
-                if (Roles.Where(r => !string.IsNullOrEmpty(r.Name)).Select(r => r.Name.Trim()).Count() !=
+                // Fails when any role has a null or empty name, or when two names are the same once
+                // trimmed.
+                if (Roles.Where(r => !string.IsNullOrEmpty(r.Name)).Select(r => r.Name.Trim()).Distinct().Count() !=
                     Roles.Count)
                 {
                     errors.Add(Resources.Error_NumberOfRole);

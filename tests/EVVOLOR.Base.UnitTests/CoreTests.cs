@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Extensions;
 using EVVOLOR.Base.Tests;
@@ -29,6 +30,11 @@ namespace EVVOLOR.Base.UnitTests
         public void SessionKeyTravelsUnderThePublicKey()
         {
             var keys = CryptoHelper.GenerateAsymmetricKeys();
+            using (var rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(keys.PublicKey);
+                Assert.Equal(2048, rsa.KeySize);
+            }
             var sessionKey = CryptoHelper.GenerateSymmetricKey();
 
             var encrypted = sessionKey.Encrypt(keys.PublicKey);

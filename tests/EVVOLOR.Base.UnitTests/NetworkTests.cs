@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
@@ -45,16 +46,38 @@ namespace EVVOLOR.Base.UnitTests
         /// </summary>
         private void WaitForMaster(int? port)
         {
-            var master = new IPEndPoint(_arg.MasterIP, port ?? 0);
-            var properties = IPGlobalProperties.GetIPGlobalProperties();
-            for (var i = 0; port != null && i < 50; i++)
+            for (var i = 0; port != null && i < 50 && !Listening(port.Value); i++)
             {
-                if (properties.GetActiveTcpListeners().Concat(properties.GetActiveUdpListeners()).Contains(master))
-                {
-                    return;
-                }
                 Thread.Sleep(100);
             }
+        }
+
+        private bool Listening(int port)
+        {
+            var properties = IPGlobalProperties.GetIPGlobalProperties();
+            return properties.GetActiveTcpListeners().Concat(properties.GetActiveUdpListeners()).Contains(new IPEndPoint(_arg.MasterIP, port));
+        }
+
+        private static byte[] Read(NetworkStream stream, int length)
+        {
+            var data = new byte[length];
+            for (var read = 0; read < length;)
+            {
+                read += stream.Read(data, read, length - read);
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// Starts the TCP master and connects to it from a plain socket on the slave's address.
+        /// </summary>
+        private TcpClient ConnectToMaster(BaseTest test, int port)
+        {
+            test.DoMaster(_context, _arg);
+            WaitForMaster(port);
+            var slave = new TcpClient(new IPEndPoint(_arg.SlaveIP, 0));
+            slave.Connect(_arg.MasterIP, port);
+            return slave;
         }
 
         private void Peer(string role, string hostname, string address)
@@ -138,6 +161,41 @@ namespace EVVOLOR.Base.UnitTests
             tcp.Stop();
             Assert.Equal(TestStatusEnum.Failed, result.TestStatus);
             Assert.Equal("Endpoint \"127.0.0.2:" + port + "\" is not available.", Assert.Single(result.ParamsResult).Value);
+        }
+
+        [Fact]
+        public async Task TcpEndsWhenThePeerClosesMidPacket()
+        {
+            using (var test = Checks.Find("TCPCommunication", "Port", "47351", "IPV6", "false", "MaxTime", "5000", "PacketSize", "64"))
+            {
+                using (var slave = ConnectToMaster(test, 47351))
+                {
+                    slave.GetStream().Write(new byte[32], 0, 32);
+                }
+                for (var i = 0; i < 50 && Listening(47351); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.False(Listening(47351));
+            }
+
+            var master = new TcpListener(_arg.MasterIP, 47352);
+            master.Start();
+            var echo = Task.Run(() =>
+            {
+                using (var client = master.AcceptTcpClient())
+                {
+                    client.GetStream().Write(Read(client.GetStream(), 64), 0, 32);
+                }
+            });
+            using (var test = Checks.Find("TCPCommunication", "Port", "47352", "IPV6", "false", "MaxTime", "5000", "PacketSize", "64"))
+            {
+                var slave = Task.Run(() => test.DoSlave(_arg));
+                Assert.Same(slave, await Task.WhenAny(slave, Task.Delay(10000)));
+                Assert.Equal(TestStatusEnum.Failed, (await slave).TestStatus);
+            }
+            await echo;
+            master.Stop();
         }
 
         [Theory]

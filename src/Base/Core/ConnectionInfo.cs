@@ -95,6 +95,8 @@ namespace EVVOLOR.Base.Core
             {
                 _ipAddress = value;
                 OnPropertyChanged("IPAddress");
+                // IPAndPort is derived from IPAddress, so its change is announced too.
+                OnPropertyChanged("IPAndPort");
             }
             get { return _ipAddress; }
         }
@@ -148,7 +150,7 @@ namespace EVVOLOR.Base.Core
                 {
                     // Characters invalid in file names become spaces, e.g. "a:b" becomes "a b".
                     // Null when no role is set.
-                    string fileName = string.Format(ProductRole.Name + " " + Hostname + " " + IPAddress.ToString() + ".txt");
+                    string fileName = string.Format(ProductRole.Name + " " + Hostname + " " + IPAddress?.ToString() + ".txt");
                     fileName = String.Join(" ", fileName.Split(Path.GetInvalidFileNameChars()));;
 
                     return fileName;

@@ -88,7 +88,7 @@ namespace EVVOLOR.Base.Core
 
         public static AsymmetricKeys GenerateAsymmetricKeys()
         {
-            using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider())
+            using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider(2048))
             {
                 string publicKey = rsaProvider.ToXmlString(false);
                 // Passing true includes the private parameters, so this string must be kept apart
@@ -104,8 +104,8 @@ namespace EVVOLOR.Base.Core
             using (RSACryptoServiceProvider rsaProvider = new RSACryptoServiceProvider())
             {
                 rsaProvider.FromXmlString(publicKeyXml);
-                // Passing false selects PKCS#1 v1.5 padding, which caps the input: with a 1024-bit
-                // key, at most 117 bytes (128 - 11).
+                // Passing false selects PKCS#1 v1.5 padding, which caps the input: with a 2048-bit
+                // key, at most 245 bytes (256 - 11).
                 return rsaProvider.Encrypt(data, false);
             }
         }

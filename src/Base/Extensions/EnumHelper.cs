@@ -12,7 +12,7 @@ namespace EVVOLOR.Base.Extensions
         /// </summary>
         public static string GetEnumDescription(this Enum value)
         {
-            DescriptionAttribute[] attributes = value?.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false) as DescriptionAttribute[];
+            DescriptionAttribute[] attributes = value?.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), false) as DescriptionAttribute[];
 
             if (attributes != null && attributes.Any())
                 return attributes.First().Description;

@@ -9,7 +9,7 @@ namespace EVVOLOR.Base.Extensions
         {
             // Expands only a leading %NAME%\ prefix, e.g. "%TEMP%\a.txt". An unset or empty
             // variable leaves the path unchanged.
-            Match match = Regex.Match(variable, @"(^%.*%\\)", RegexOptions.Singleline);
+            Match match = Regex.Match(variable, @"(^%.*?%\\)", RegexOptions.Singleline);
             string value = "";
             if (!String.IsNullOrEmpty(match.Value))
             {

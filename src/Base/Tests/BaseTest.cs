@@ -104,8 +104,8 @@ namespace EVVOLOR.Base.Tests
         }
 
         /// <summary>
-        /// SingleOrDefault throws when two parameters share a name, ignoring case. The throw stops
-        /// the loop, so only the first duplicate name found is reported.
+        /// SingleOrDefault throws when two parameters share a name, ignoring case and surrounding
+        /// spaces. The throw stops the loop, so only the first duplicate name found is reported.
         /// </summary>
         protected void ChecksDuplicates(List<string> allowedParameters, List<string> errors, string testType)
         {
@@ -120,7 +120,7 @@ namespace EVVOLOR.Base.Tests
                 foreach (var allowedParam in allowedParameters)
                 {
                     currParamName = allowedParam.Trim().ToUpper();
-                    var param = Parameters.Where(x => x.Name.ToUpper() == currParamName).SingleOrDefault();
+                    var param = Parameters.Where(x => x.Name?.Trim().ToUpper() == currParamName).SingleOrDefault();
                 }
 
             }
@@ -137,7 +137,7 @@ namespace EVVOLOR.Base.Tests
             {
                 // The name is trimmed and compared without regard to case. Each parameter that is
                 // not allowed adds its own error.
-                var currParamName = parameter.Name.Trim().ToUpper();
+                var currParamName = parameter.Name?.Trim().ToUpper();
                 string param = allowedParameters.Where(x => x.ToUpper() == currParamName).FirstOrDefault();
                 if (param == null)
                 {

@@ -59,8 +59,8 @@ namespace EVVOLOR.Base.Tests.List
 
             try
             {
-                // Throws when IPV6 is missing or not a valid bool; the catch then returns quietly
-                // without a listener.
+                // Throws when IPV6 is missing or not a valid bool, or when the listener cannot
+                // start; the catch stops the listener and passes the exception on.
                 var ipAddress = !(ipv6.Value) ? arg?.MasterIP : arg?.MasterIPv6;
 
                 if (ipAddress == null)
@@ -78,6 +78,7 @@ namespace EVVOLOR.Base.Tests.List
             catch
             {
                 _tcpListener?.Stop();
+                throw;
             }
         }
 
@@ -88,9 +89,10 @@ namespace EVVOLOR.Base.Tests.List
                 return;
             }
             var listener = (TcpListener)ar.AsyncState;
+            TcpClient client = null;
             try
             {
-                var client = listener.EndAcceptTcpClient(ar);
+                client = listener.EndAcceptTcpClient(ar);
 
                 var loops = Parameters.GetInt(LoopsParameter) ?? 1;
                 var size = Parameters.GetInt(PacketSizeParameter);
@@ -111,6 +113,9 @@ namespace EVVOLOR.Base.Tests.List
                         do
                         {
                             var l = stream.Read(buffer, 0, buffer.Length);
+                            // Zero bytes read means that the slave has closed the connection.
+                            if (l == 0)
+                                throw new EndOfStreamException();
                             tmpLength += l;
                             ms.Write(buffer, 0, l);
                         } while ((stream.DataAvailable) || (tmpLength < size.Value));
@@ -128,13 +133,14 @@ namespace EVVOLOR.Base.Tests.List
                 //HACK, give the thred do send the last package
                 client.Close();
             }
-            catch
+            catch (Exception exception)
             {
-                //eat the exception
+                AddLog(exception.Message);
             }
             finally
             {
                 // The listener takes one client only and stops after the echo ends.
+                client?.Close();
                 listener?.Stop();
             }
         }
@@ -193,6 +199,7 @@ namespace EVVOLOR.Base.Tests.List
                 return res;
             }
 
+            TcpClient client = null;
             try
             {
                 // The slave binds to its own address and the same port number it connects to on
@@ -213,7 +220,7 @@ namespace EVVOLOR.Base.Tests.List
                     return res;
                 }
 
-                var client = new TcpClient(endpoint)
+                client = new TcpClient(endpoint)
                 {
                     SendTimeout = time.Value + 3000,
                     ReceiveTimeout = time.Value + 3000
@@ -236,6 +243,9 @@ namespace EVVOLOR.Base.Tests.List
                         do
                         {
                             var l = stream.Read(buffer, 0, buffer.Length);
+                            // Zero bytes read means that the master has closed the connection.
+                            if (l == 0)
+                                throw new EndOfStreamException();
                             tmpLength += l;
                             ms.Write(buffer, 0, l);
 
@@ -309,6 +319,10 @@ namespace EVVOLOR.Base.Tests.List
                     Value = exception.Message
                 };
                 res.ParamsResult.Add(par);
+            }
+            finally
+            {
+                client?.Close();
             }
 
             res.EndDate = DateTime.Now;

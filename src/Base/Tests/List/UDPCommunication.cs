@@ -73,8 +73,8 @@ namespace EVVOLOR.Base.Tests.List
                 UdpClient client = null;
                 try
                 {
-                    // Calling Value on a missing parameter throws inside the task. The empty catch
-                    // below absorbs it, so the master then echoes nothing.
+                    // Calling Value on a missing parameter throws inside the task. The catch below
+                    // logs it, so the master then echoes nothing but the cause is kept.
                     client = new UdpClient(new IPEndPoint(isIpv6.Value ? arg.MasterIPv6 : arg.MasterIP, port.Value));
 
                     // Timeouts are MaxTime plus 3000 ms, e.g. MaxTime 500 gives 3500 ms. A reply
@@ -96,8 +96,9 @@ namespace EVVOLOR.Base.Tests.List
                             new IPEndPoint(isIpv6.Value ? arg.SlaveIPv6 : arg.SlaveIP, port.Value));
                     }
                 }
-                catch
+                catch (Exception exception)
                 {
+                    AddLog(exception.Message);
                 }
                 finally
                 {
