@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 using Xunit;
@@ -30,7 +32,7 @@ namespace EVVOLOR.Base.UnitTests
         [Fact]
         public void CheckHddComparesTheVolumeWithEachLimit()
         {
-            Machine("<Win32_LogicalDisk Caption=\"A:\" Size=\"0\" /><Win32_LogicalDisk Caption=\"C:\" Size=\"536870912000\"" +
+            Machine("<Win32_LogicalDisk Caption=\"A:\" Size=\"0\" FileSystem=\"FAT\" /><Win32_LogicalDisk Caption=\"C:\" Size=\"536870912000\"" +
                 " FreeSpace=\"107374182400\" FileSystem=\"NTFS\" DriveType=\"3\" Compressed=\"False\" />");
 
             var result = Checks.Slave("CheckHDD", "Volume", "c", "Size", "512000", "FreeSpace", "102400",
@@ -45,6 +47,8 @@ namespace EVVOLOR.Base.UnitTests
             Assert.Equal(TestStatusEnum.Failed, result.TestStatus);
             Assert.Equal(TestStatusEnum.Failed, result.Status("SIZE"));
             Assert.Equal(TestStatusEnum.Successfull, result.Status("FREESPACE"));
+
+            Assert.Equal(TestStatusEnum.Failed, Checks.Slave("CheckHDD", "Volume", "A", "FileSystem", "FAT32").TestStatus);
 
             result = Checks.Slave("CheckHDD", "Volume", "D");
             Assert.Equal(TestStatusEnum.Failed, result.TestStatus);
@@ -86,6 +90,7 @@ namespace EVVOLOR.Base.UnitTests
                 "SystemDrive", "c", "OSArchitecture", "64", "HotFixID", "kb5001716");
             Assert.Equal(TestStatusEnum.Successfull, result.TestStatus);
             Assert.Equal(6, result.ParamsResult.Count);
+            Assert.Equal(TestStatusEnum.Successfull, Checks.Slave("OSVersion", "Allowed", "win10P").TestStatus);
 
             result = Checks.Slave("OSVersion", "Allowed", "win7", "HotFixID", "KB5001716,KB0000001");
             Assert.Equal(TestStatusEnum.Failed, result.Status("Allowed"));
@@ -128,6 +133,18 @@ namespace EVVOLOR.Base.UnitTests
 
             result = Checks.Slave("WindowsPerformanceIndex", "GRAPHICS", "1");
             Assert.Equal(TestStatusEnum.Failed, result.Status("GRAPHICS"));
+
+            // A minimum with a dot decimal means the same where the culture writes a comma.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(TestStatusEnum.Successfull, Checks.Slave("WindowsPerformanceIndex", "CPU", "7.9").TestStatus);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -77,11 +77,11 @@ namespace EVVOLOR.Tests.List
                     .FirstOrDefault();
             if (invalidBiosSerialNumber != null && !string.IsNullOrWhiteSpace(invalidBiosSerialNumber.Value))
             {
-                var queryValue = queryObj[queryParamName].ToString().ToUpper();
+                var queryValue = Convert.ToString(queryObj[queryParamName]).ToUpper();
 
                 // The test is whether the configured text contains the WMI value, not equality.
                 // For example, "ABC123;XYZ" contains "abc123" after both are upper-cased. An empty
-                // WMI value is contained in any text, so it always fails.
+                // or missing WMI value is contained in any text, so it always fails.
                 if (invalidBiosSerialNumber.Value.Trim().ToUpper().Contains(queryValue))
                     ret = false;
 

@@ -263,8 +263,10 @@ namespace EVVOLOR.Tests.List
                     // other key starting with "v", such as v2.0.50727 or v3.5, is scanned.
                     if ((versionKeyName != "v4") && (versionKeyName.StartsWith("v")))
                     {
-                        RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
-                        result = CompareParameterWithOlderVersion(versionKey, listAllowedNetVersions, out versionString);
+                        using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
+                        {
+                            result = CompareParameterWithOlderVersion(versionKey, listAllowedNetVersions, out versionString);
+                        }
                         if (result)
                         {
                             message =allowed ?
@@ -311,7 +313,10 @@ namespace EVVOLOR.Tests.List
                 var names = versionKey.GetSubKeyNames();
                 foreach (var name in names)
                 {
-                    return CompareParameterWithOlderVersion(versionKey.OpenSubKey(name), listAllowedNetVersions, out version);
+                    using (RegistryKey subKey = versionKey.OpenSubKey(name))
+                    {
+                        return CompareParameterWithOlderVersion(subKey, listAllowedNetVersions, out version);
+                    }
                 }
             }
             version = versionName;

@@ -75,8 +75,8 @@ namespace EVVOLOR.Tests.List
                 string drive = "";
 
                 using (var searcher = new ManagementObjectSearcher(scope, query))
+                using (ManagementObjectCollection queryCollection = searcher.Get())
                 {
-                    ManagementObjectCollection queryCollection = searcher.Get();
                     // Needs a Volume parameter. CheckParams reports an error unless exactly one is
                     // present.
                     var testPar = Parameters.Where(x => x.Name.ToUpper() == "Volume".ToUpper()).FirstOrDefault();
@@ -107,7 +107,8 @@ namespace EVVOLOR.Tests.List
                             UInt64 sizeToCheck = 0;
                             if (testPar != null && UInt64.TryParse(testPar.Value, out sizeToCheck))
                             {
-                                var size = UInt64.Parse(m["Size"].ToString());
+                                // A drive with no media reports no size, which counts as 0.
+                                var size = Convert.ToUInt64(m["Size"]);
                                 // Converts bytes to MiB with integer division, which drops the
                                 // remainder. For example, 2,147,483,647 bytes gives 2047, so a
                                 // required Size of 2048 fails.
@@ -136,10 +137,10 @@ namespace EVVOLOR.Tests.List
                             // A blank FileSystem setting skips this check instead of failing it.
                             if (testPar != null && !String.IsNullOrWhiteSpace(systemToCheck))
                             {
-                                var fileSystem = m["FileSystem"].ToString().ToUpper();
-                                // Tests whether the setting contains the disk's file system, so a
-                                // list such as "NTFS,FAT32" accepts either one.
-                                currentResult = systemToCheck.Contains(fileSystem);
+                                var fileSystem = Convert.ToString(m["FileSystem"]).ToUpper();
+                                // Tests whether the setting lists the disk's file system, so a
+                                // list such as "NTFS,FAT32" accepts either one, but not FAT.
+                                currentResult = systemToCheck.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(fileSystem);
                                 testResult.ParamsResult.Add(new TestParamsResult("FileSystem".ToUpper())
                                 {
                                     StartDate = testResult.StartDate,
@@ -157,7 +158,7 @@ namespace EVVOLOR.Tests.List
                             UInt64 freeSpace = 0;
                             if (testPar != null && UInt64.TryParse(testPar.Value, out freeSpace))
                             {
-                                var size = UInt64.Parse(m["FreeSpace"].ToString());
+                                var size = Convert.ToUInt64(m["FreeSpace"]);
                                 // Free space is also truncated to whole MiB. The setting is a
                                 // minimum, and an equal amount passes.
                                 size = size / 1024 / 1024;
@@ -202,12 +203,12 @@ namespace EVVOLOR.Tests.List
                             }
 
                             testPar = Parameters.Where(x => x.Name.ToUpper() == "CompressionAllowed".ToUpper()).FirstOrDefault();
-                            var compressingToCheck = testPar?.Value?.ToUpper();
+                            var compressingToCheck = testPar?.Value?.Trim().ToUpper();
                             if (testPar != null && !String.IsNullOrWhiteSpace(compressingToCheck))
                             {
                                 // The WMI Compressed value is a boolean whose text is "True" or
                                 // "False", so it is upper-cased to match the setting.
-                                var compressing = m["Compressed"].ToString().ToUpper();
+                                var compressing = Convert.ToString(m["Compressed"]).ToUpper();
                                 // Needs an exact match with TRUE or FALSE after upper-casing.
                                 currentResult = compressingToCheck == compressing;
 
@@ -384,9 +385,8 @@ namespace EVVOLOR.Tests.List
                 }
             }
             var testParCompressionAllowed = Parameters.Where(x => x.Name.ToUpper() == "CompressionAllowed".ToUpper()).FirstOrDefault();
-            // Substring test, so any value containing TRUE or FALSE passes validation. DoSlave,
-            // however, needs the upper-cased value to be exactly TRUE or FALSE.
-            if (testParCompressionAllowed != null && !String.IsNullOrWhiteSpace(testParCompressionAllowed.Value) && (!testParCompressionAllowed.Value.ToUpper().Contains("TRUE") && !testParCompressionAllowed.Value.ToUpper().Contains("FALSE")))
+            // The trimmed, upper-cased value must be exactly TRUE or FALSE, as DoSlave compares it.
+            if (testParCompressionAllowed != null && !String.IsNullOrWhiteSpace(testParCompressionAllowed.Value) && (testParCompressionAllowed.Value.Trim().ToUpper() != "TRUE" && testParCompressionAllowed.Value.Trim().ToUpper() != "FALSE"))
             {
                 parametersErrors.Add(string.Format(Properties.Resources.Error_CommandParameterDoesntContainValidValues, "CompressionAllowed", TestType));
             }

@@ -35,10 +35,10 @@ namespace EVVOLOR.Tests.List
             OSNames.Add("win7P", "Windows 7 Professional");
             OSNames.Add("win7E", "Windows 7 Enterprise");
             OSNames.Add("win8", "Windows 8.1");
-            OSNames.Add("win8P", "Windows 8.1 Professional");
+            OSNames.Add("win8P", "Windows 8.1 Pro");
             OSNames.Add("win8E", "Windows 8.1 Enterprise");
             OSNames.Add("win10", "Windows 10");
-            OSNames.Add("win10P", "Windows 10 Professional");
+            OSNames.Add("win10P", "Windows 10 Pro");
             OSNames.Add("win10E", "Windows 10 Enterprise");
             OSNames.Add("win2008", "Windows Server 2008");
             OSNames.Add("win2008S", "Windows Server 2008 Standard");
@@ -92,6 +92,13 @@ namespace EVVOLOR.Tests.List
             {
             }
 
+            // Without an operating system instance none of the checks below can run.
+            if (queryObj == null)
+            {
+                currTestResult.TestStatus = TestStatusEnum.Failed;
+                return currTestResult;
+            }
+
             // The checks run in this order, so ParamsResult entries appear as Allowed, Forbidden,
             // Version, SystemDrive, OSArchitecture and then HotFixID. The same matcher runs twice,
             // once in each mode.
@@ -121,7 +128,7 @@ namespace EVVOLOR.Tests.List
             // parameters, one for each allowed name.
             if (parameters == null || parameters.Count == 0 || parameters.Count > allowedParameters.Length ||
                 Parameters.Any(rr => !allowedParameters.Select(s => s.ToLower()).Contains(rr.Name.ToLower())) ||
-                Parameters.GroupBy(rr => rr.Name).Any(rr => rr.Count() > 1))
+                Parameters.GroupBy(rr => rr.Name.ToLower()).Any(rr => rr.Count() > 1))
             {
                 overralErrors.Add(string.Format(Resources.Error_CommandWrongParams, TestType, string.Join(",", allowedParameters)));
                 return overralErrors;
@@ -201,7 +208,7 @@ namespace EVVOLOR.Tests.List
                             {
                                 // IDs are lowercased on both sides, so "KB123" in the parameter
                                 // matches an installed "kb123".
-                                computerHotFixID.Add(queryObj["HotFixID"].ToString().ToLower());
+                                computerHotFixID.Add(queryObj["HotFixID"]?.ToString().ToLower());
                             }
                         }
                     }

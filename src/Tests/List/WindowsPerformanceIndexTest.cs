@@ -59,10 +59,11 @@ namespace EVVOLOR.Tests.List
             try
             {
                 using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_WinSAT"))
+                using (var queryCollection = searcher.Get())
                 {
                     // Every instance returned by the query is checked against all five categories.
                     // If there is no instance, nothing is checked and the test passes.
-                    foreach (ManagementObject queryObj in searcher.Get())
+                    foreach (ManagementObject queryObj in queryCollection)
                     {
                         foreach (var item in allowedParameters)
                         {
@@ -154,7 +155,8 @@ namespace EVVOLOR.Tests.List
                         string currentError = string.Format(Resources.Error_CommandParameterDoesntContainValidValues, parameterName, TestType);
                         errors?.Add(currentError);
                     }
-                    else if (!float.TryParse(row, out paramValue))
+                    // Read as the scores are, so "7.9" and "7,9" are both 7.9 whatever the culture.
+                    else if (!float.TryParse(row.Replace(".", ","), NumberStyles.Float, new NumberFormatInfo { NumberDecimalSeparator = "," }, out paramValue))
                     {
                         string currentError = string.Format(Resources.Error_CantParseParameterFromCommand, parameterName, TestType);
                         errors?.Add(currentError);
