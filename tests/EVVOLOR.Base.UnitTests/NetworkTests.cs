@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -46,7 +47,15 @@ namespace EVVOLOR.Base.UnitTests
         /// </summary>
         private void WaitForMaster(int? port)
         {
-            for (var i = 0; port != null && i < 50 && !Listening(port.Value); i++)
+            WaitUntil(() => port == null || Listening(port.Value));
+        }
+
+        /// <summary>
+        /// Waits up to 5 s for the condition.
+        /// </summary>
+        private static void WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(); i++)
             {
                 Thread.Sleep(100);
             }
@@ -172,10 +181,7 @@ namespace EVVOLOR.Base.UnitTests
                 {
                     slave.GetStream().Write(new byte[32], 0, 32);
                 }
-                for (var i = 0; i < 50 && Listening(47351); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                WaitUntil(() => !Listening(47351));
                 Assert.False(Listening(47351));
             }
 
