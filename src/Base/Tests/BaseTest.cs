@@ -153,15 +153,15 @@ namespace EVVOLOR.Base.Tests
         /// </summary>
         protected void OneOrMoreParametersMustHaveValue(string allowedParameters, List<string> errors)
         {
-            int allParamsWithEmptyValue = 0;
+            int paramsWithValue = 0;
             foreach (var param in Parameters)
             {
                 if(!string.IsNullOrWhiteSpace(param.Value?.Trim()))
                 {
-                    allParamsWithEmptyValue++;
+                    paramsWithValue++;
                 }
             }
-            if (allParamsWithEmptyValue == 0)
+            if (paramsWithValue == 0)
             {
                 string currentError = string.Format(Resources.Error_ParameterMustProvideData, allowedParameters, TestType);
                 errors?.Add(currentError);

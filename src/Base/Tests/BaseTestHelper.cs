@@ -85,15 +85,15 @@ namespace EVVOLOR.Base.Tests
                 {
                     // GetTypes throws when any type fails to load, and the catch below then skips
                     // the whole library.
-                    var assembly = Assembly.LoadFrom(plugin).GetTypes();
-                    foreach (var type in assembly)
+                    var types = Assembly.LoadFrom(plugin).GetTypes();
+                    foreach (var type in types)
                     {
                         // The widest constructor decides the call: with no parameters the default
                         // one is used, otherwise it gets the parameter collection.
                         if (!type.IsInterface && !type.IsAbstract && typeof (BaseTest).IsAssignableFrom(type))
                         {
                             //create the instance
-                            var constructor =
+                            var instance =
                                 type.GetConstructors()
                                     .OrderByDescending(cc => cc.GetParameters().Length)
                                     .First()
@@ -105,9 +105,9 @@ namespace EVVOLOR.Base.Tests
                             // Every matching type is instantiated just to read its TestType; the
                             // first whose lower-cased name matches is returned and the others are
                             // not disposed.
-                            if (((BaseTest)constructor).TestType?.ToLower() == testType)
+                            if (((BaseTest)instance).TestType?.ToLower() == testType)
                             {
-                                return (BaseTest) constructor;
+                                return (BaseTest) instance;
                             }
                         }
                     }

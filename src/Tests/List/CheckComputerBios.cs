@@ -72,17 +72,17 @@ namespace EVVOLOR.Tests.List
             var ret = true;
 
             // Parameter names match case-insensitively; only the first match is used.
-            var invalidBiosSerialNumber =
+            var parameter =
                 Parameters.Where(x => x.Name.ToUpper() == parameterName.ToUpper())
                     .FirstOrDefault();
-            if (invalidBiosSerialNumber != null && !string.IsNullOrWhiteSpace(invalidBiosSerialNumber.Value))
+            if (parameter != null && !string.IsNullOrWhiteSpace(parameter.Value))
             {
                 var queryValue = Convert.ToString(queryObj[queryParamName]).ToUpper();
 
                 // The test is whether the configured text contains the WMI value, not equality.
                 // For example, "ABC123;XYZ" contains "abc123" after both are upper-cased. An empty
                 // or missing WMI value is contained in any text, so it always fails.
-                if (invalidBiosSerialNumber.Value.Trim().ToUpper().Contains(queryValue))
+                if (parameter.Value.Trim().ToUpper().Contains(queryValue))
                     ret = false;
 
                 testResult.ParamsResult.Add(new TestParamsResult(parameterName)
@@ -90,7 +90,7 @@ namespace EVVOLOR.Tests.List
                     StartDate = testResult.StartDate,
                     EndDate = DateTime.Now,
                     TestStatus = ret ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
-                    Value = invalidBiosSerialNumber.Value
+                    Value = parameter.Value
                 });
             }
 

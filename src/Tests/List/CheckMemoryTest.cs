@@ -151,25 +151,25 @@ namespace EVVOLOR.Tests.List
             string parameterName, string queryParamName)
         {
             var value = queryObj[queryParamName].ToString();
-            if (ulong.TryParse(value, out ulong physicalMemory))
+            if (ulong.TryParse(value, out ulong memory))
             {
                 // WMI reports these sizes in KB, and the division turns them into MB to match the
                 // configured minimum. For example, 8388608 KB becomes 8192 MB.
-                physicalMemory = physicalMemory / 1024;
+                memory = memory / 1024;
                 testResult.ParamsResult.Add(new TestParamsResult(parameterName.ToUpper())
                 {
                     StartDate = testResult.StartDate,
                     EndDate = DateTime.Now,
-                    TestStatus = physicalMemory >= conditionValue ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
+                    TestStatus = memory >= conditionValue ? TestStatusEnum.Successfull : TestStatusEnum.Failed,
                     Value = string.Format(
-                        physicalMemory >= conditionValue ? Resources.TestResult_CheckMemoryGood : Resources.TestResult_CheckMemoryBad,
-                        parameterName, physicalMemory.ToString())
+                        memory >= conditionValue ? Resources.TestResult_CheckMemoryGood : Resources.TestResult_CheckMemoryBad,
+                        parameterName, memory.ToString())
                 });
             }
 
-            // If the WMI value does not parse, physicalMemory is 0, no entry is added, and the
+            // If the WMI value does not parse, memory is 0, no entry is added, and the
             // check fails unless the minimum is also 0.
-            return physicalMemory >= conditionValue;
+            return memory >= conditionValue;
         }
     }
 }

@@ -48,11 +48,11 @@ namespace EVVOLOR.Tests.List
             var _result = new TestResult() { StartDate = DateTime.Now };
             // Single throws unless exactly one "Path" parameter exists; CheckParams is expected to
             // have enforced that beforehand.
-            var _lParams = Parameters
+            var _pathParameter = Parameters
                 .Where(x => x.Name.ToUpper() == "Path".ToUpper())
                 .Single();
-            var _path = _lParams.Value.GetFilePath();
-            var _result1 = bool.Parse(
+            var _path = _pathParameter.Value.GetFilePath();
+            var _ok = bool.Parse(
                 Parameters
                 .Where(x => x.Name.ToUpper() == "Ok".ToUpper())
                 .Single()
@@ -60,35 +60,35 @@ namespace EVVOLOR.Tests.List
 
             // True when the observed state matches the expectation, whether that is present or
             // absent.
-            var _fileFind = File.Exists(_path) == _result1;
-            _result.TestStatus = _fileFind ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
+            var _asExpected = File.Exists(_path) == _ok;
+            _result.TestStatus = _asExpected ? TestStatusEnum.Successfull : TestStatusEnum.Failed;
             // Default message describes the mismatch: expected present reports not found, expected
             // absent reports found.
-            var _res1 = "";
-            if (_result1)
+            var _message = "";
+            if (_ok)
             {
-                _res1 = string.Format(Resources.TestResult_FileExists_NotFound, _path);
+                _message = string.Format(Resources.TestResult_FileExists_NotFound, _path);
             }
             else
             {
-                _res1 = string.Format(Resources.TestResult_FileExists_Found, _path);
+                _message = string.Format(Resources.TestResult_FileExists_Found, _path);
             }
             // On a match, the message is swapped to describe the actual state instead.
-            if (_fileFind)
+            if (_asExpected)
             {
-                if (_result1)
+                if (_ok)
                 {
-                    _res1 = string.Format(Resources.TestResult_FileExists_Found, _path);
+                    _message = string.Format(Resources.TestResult_FileExists_Found, _path);
                 }
                 else
                 {
-                    _res1 = string.Format(Resources.TestResult_FileExists_NotFound, _path);
+                    _message = string.Format(Resources.TestResult_FileExists_NotFound, _path);
                 }
             }
             _result.EndDate = DateTime.Now;
             // The path entry is informational only, so its status stays None.
-            _result.ParamsResult.Add(new TestParamsResult(_lParams.Name) { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = TestStatusEnum.None, Value = _lParams.Value });
-            _result.ParamsResult.Add(new TestParamsResult("OK") { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = _fileFind ? TestStatusEnum.Successfull : TestStatusEnum.Failed, Value = _res1 });
+            _result.ParamsResult.Add(new TestParamsResult(_pathParameter.Name) { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = TestStatusEnum.None, Value = _pathParameter.Value });
+            _result.ParamsResult.Add(new TestParamsResult("OK") { StartDate = _result.StartDate, EndDate = _result.EndDate, TestStatus = _asExpected ? TestStatusEnum.Successfull : TestStatusEnum.Failed, Value = _message });
             return _result;
         }
 

@@ -171,7 +171,7 @@ namespace EVVOLOR.Tests.List
                     {
                         try
                         {
-                            return GetConstant((int)ndpKey.GetValue("Release"));
+                            return GetVersionOfRelease((int)ndpKey.GetValue("Release"));
                         }
                         catch
                         {
@@ -188,7 +188,7 @@ namespace EVVOLOR.Tests.List
         /// example, 461000 falls between 460798 and 461308 and gives "4.7.0". Values below 378389
         /// give "-1".
         /// </summary>
-        private string GetConstant(int releaseKey)
+        private string GetVersionOfRelease(int releaseKey)
         {
             if (releaseKey >= 528040)
                 return "4.8.0";

@@ -147,10 +147,10 @@ namespace EVVOLOR.Base.Tests.List
 
         private byte[] GenerateTestData(int length)
         {
-            var str = new byte[length];
-            for (int i = 0; i < str.Length; i++)
-                str[i] = 32;
-            return str;
+            var buffer = new byte[length];
+            for (int i = 0; i < buffer.Length; i++)
+                buffer[i] = 32;
+            return buffer;
         }
 
         private bool CheckTestData(byte[] arr)
