@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
-using EVVOLOR.Base.Tests;
 
 namespace EVVOLOR.Base.Core
 {
@@ -151,7 +150,7 @@ namespace EVVOLOR.Base.Core
                     // Characters invalid in file names become spaces, e.g. "a:b" becomes "a b".
                     // Null when no role is set.
                     string fileName = string.Format(ProductRole.Name + " " + Hostname + " " + IPAddress?.ToString() + ".txt");
-                    fileName = String.Join(" ", fileName.Split(Path.GetInvalidFileNameChars()));;
+                    fileName = String.Join(" ", fileName.Split(Path.GetInvalidFileNameChars()));
 
                     return fileName;
                 }

@@ -31,7 +31,7 @@ namespace EVVOLOR.Base.Core
 
             using (RijndaelManaged rijndael = new RijndaelManaged())
             {
-                ZeroPad(rijndael, data);
+                ZeroPad(rijndael);
                 using (ICryptoTransform encryptor = rijndael.CreateEncryptor(key?.Key, key.IV))
                 {
                     return PerformCryptography(encryptor, data);
@@ -48,7 +48,7 @@ namespace EVVOLOR.Base.Core
 
             using (RijndaelManaged rijndael = new RijndaelManaged())
             {
-                ZeroPad(rijndael, encryptedData);
+                ZeroPad(rijndael);
                 using (ICryptoTransform decryptor = rijndael.CreateDecryptor(key?.Key, key.IV))
                 {
                     return PerformCryptography(decryptor, encryptedData);
@@ -61,13 +61,9 @@ namespace EVVOLOR.Base.Core
         /// output keeps the trailing zero bytes, so data that ends in zeros cannot be told apart
         /// from the padding.
         /// </summary>
-        private static void ZeroPad(RijndaelManaged rijndael, byte[] data)
+        private static void ZeroPad(RijndaelManaged rijndael)
         {
             rijndael.Padding = PaddingMode.Zeros;
-            int blockSizeBytes = rijndael.BlockSize / 8;
-            int padLength = blockSizeBytes - (data.Length % blockSizeBytes);
-            byte[] paddedData = new byte[data.Length + padLength];
-            System.Buffer.BlockCopy(data, 0, paddedData, 0, data.Length);
         }
 
         private static byte[] PerformCryptography(ICryptoTransform cryptoTransform, byte[] data)

@@ -1,5 +1,3 @@
-using EVVOLOR.Base.Tests;
-
 namespace EVVOLOR.Base.Interfaces
 {
 

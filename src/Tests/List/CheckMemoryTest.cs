@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using EVVOLOR.Base;
-using EVVOLOR.Base.Core;
 using EVVOLOR.Base.Properties;
 using EVVOLOR.Base.Tests;
 

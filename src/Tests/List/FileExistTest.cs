@@ -116,7 +116,7 @@ namespace EVVOLOR.Tests.List
                         .Value,
                     out _checkFile))
                 {
-                    _list.Add(string.Format(Resources.Error_CantParseParameterFromCommand, "Ok", TestType.ToString()));
+                    _list.Add(string.Format(Resources.Error_CantParseParameterFromCommand, "Ok", TestType));
                 }
             }
             return _list;

@@ -338,12 +338,11 @@ namespace EVVOLOR.Tests.List
 
         private string ParameterValueValidate(string value, string key, bool isParameterFromRegistry)
         {
-            var valueret = value;
-            if (string.IsNullOrEmpty(valueret))
+            if (string.IsNullOrEmpty(value))
             {
                 return string.Format(isParameterFromRegistry ? Resources.Error_CommandParameterEmptyString : Resources.Error_CommandParameterEmptyString, key, TestType);
             }
-            var array = valueret.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var array = value.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (array.Any())
             {
                 foreach (var allowedValue in array)

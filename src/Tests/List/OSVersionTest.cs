@@ -138,10 +138,7 @@ namespace EVVOLOR.Tests.List
             // one parameter.
             var allowedParam = Parameters.Where(x => x.Name.ToLower() == "allowed").SingleOrDefault();
             var forbiddenParam = Parameters.Where(x => x.Name.ToLower() == "forbidden").SingleOrDefault();
-            var HotFixIDParam = Parameters.Where(x => x.Name.ToLower() == "hotfixid").SingleOrDefault();
             var OSArchitectureParam = Parameters.Where(x => x.Name.ToLower() == "osarchitecture").SingleOrDefault();
-            var SystemDriveParam = Parameters.Where(x => x.Name.ToLower() == "systemdrive").SingleOrDefault();
-            var VersionParam = Parameters.Where(x => x.Name.ToLower() == "version").SingleOrDefault();
 
             if (OSArchitectureParam != null)
             {

@@ -92,8 +92,7 @@ namespace EVVOLOR.Tests.List
             var conditionValue = GetParamValue(parameterName);
             // A minimum of zero, which is also the value for a missing or unparsable parameter,
             // counts as passed and adds no result entry.
-            var passed = conditionValue == 0 ? true : RetrieveData(testResult, queryObj, conditionValue, parameterName, queryParamName);
-            return passed;
+            return conditionValue == 0 || RetrieveData(testResult, queryObj, conditionValue, parameterName, queryParamName);
         }
 
         private bool RetrieveData(TestResult testResult, ManagementObject queryObj, float conditionValue, string parameterName, string queryParamName)

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using EVVOLOR.Base.Core;
-using EVVOLOR.Base.Extensions;
 using EVVOLOR.Base.Properties;
 
 namespace EVVOLOR.Base.Tests.List
