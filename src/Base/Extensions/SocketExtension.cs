@@ -23,8 +23,7 @@ namespace EVVOLOR.Base.Extensions
             }
             catch (SocketException e)
             {
-                // 10035 == WSAEWOULDBLOCK
-                return e.NativeErrorCode.Equals(10035);
+                return e.NativeErrorCode.Equals((int)SocketError.WouldBlock);
             }
             finally
             {

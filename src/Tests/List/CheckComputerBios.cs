@@ -111,7 +111,7 @@ namespace EVVOLOR.Tests.List
                 return errors;
 
             // One or two parameters are accepted, one for each allowed name.
-            if (parameters == null || parameters.Count == 0 || parameters.Count > 2)
+            if (parameters == null || parameters.Count == 0 || parameters.Count > allowedParameters.Count)
             {
                 errors.Add(
                     string.Format(Resources.Error_CommandWrongParams, TestType,

@@ -94,7 +94,7 @@ namespace EVVOLOR.Tests.List
 
             // Up to four parameters, one for each memory figure. This error does not stop the
             // checks that follow.
-            if (parameters == null || parameters.Count == 0 || parameters.Count > 4)
+            if (parameters == null || parameters.Count == 0 || parameters.Count > allowedParameters.Count)
             {
                 errors.Add(
                     string.Format(Resources.Error_CommandWrongParams, TestType,

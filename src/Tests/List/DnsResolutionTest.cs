@@ -227,7 +227,7 @@ namespace EVVOLOR.Tests.List
 
             // Zero parameters passes this check, but then both GetBool calls give no value and
             // report errors.
-            if (parameters == null || parameters.Count > 2)
+            if (parameters == null || parameters.Count > _allowedParameters.Count)
             {
                 errors.Add(
                     string.Format(Resources.Error_CommandWrongParams, TestType,

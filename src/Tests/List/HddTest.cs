@@ -301,8 +301,8 @@ namespace EVVOLOR.Tests.List
                 return parametersErrors;
             }
 
-            // The limit of six allows one entry for each accepted name.
-            if (parameters == null || parameters.Count == 0 || parameters.Count > 6)
+            // The limit allows one entry for each accepted name.
+            if (parameters == null || parameters.Count == 0 || parameters.Count > availableParams.Count)
             {
                 parametersErrors.Add(string.Format(Properties.Resources.Error_CommandWrongParams, TestType, availableParamsAsString));
             }

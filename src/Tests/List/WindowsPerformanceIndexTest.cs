@@ -172,8 +172,7 @@ namespace EVVOLOR.Tests.List
             // Duplicates are checked against the five category names, ignoring case.
             ChecksDuplicates(allowedParameters.Keys.ToList<string>(), overralErrors, TestType);
 
-            // 5 is the number of categories in allowedParameters.
-            if (parameters == null || parameters.Count == 0 || parameters.Count > 5)
+            if (parameters == null || parameters.Count == 0 || parameters.Count > allowedParameters.Count)
             {
                 string currentError = string.Format(Resources.Error_CommandWrongParams, TestType, allParametersString);
                 overralErrors.Add(currentError);
