@@ -32,7 +32,7 @@ namespace EVVOLOR.Base.Core
             using (RijndaelManaged rijndael = new RijndaelManaged())
             {
                 ZeroPad(rijndael);
-                using (ICryptoTransform encryptor = rijndael.CreateEncryptor(key?.Key, key.IV))
+                using (ICryptoTransform encryptor = rijndael.CreateEncryptor(key.Key, key.IV))
                 {
                     return PerformCryptography(encryptor, data);
                 }
@@ -49,7 +49,7 @@ namespace EVVOLOR.Base.Core
             using (RijndaelManaged rijndael = new RijndaelManaged())
             {
                 ZeroPad(rijndael);
-                using (ICryptoTransform decryptor = rijndael.CreateDecryptor(key?.Key, key.IV))
+                using (ICryptoTransform decryptor = rijndael.CreateDecryptor(key.Key, key.IV))
                 {
                     return PerformCryptography(decryptor, encryptedData);
                 }

@@ -101,7 +101,7 @@ namespace EVVOLOR.Tests.List
                         TestParamsResult testParamsResult = new TestParamsResult(IpV4Parameter)
                         {
                             TestStatus = TestStatusEnum.Failed,
-                            Value = string.Format(Resources.TestParamsResult_DNSResolution_IPv4NotFound)
+                            Value = Resources.TestParamsResult_DNSResolution_IPv4NotFound
                         };
 
                         result.ParamsResult.Add(testParamsResult);
@@ -119,7 +119,7 @@ namespace EVVOLOR.Tests.List
                         TestParamsResult testParamsResult = new TestParamsResult(IpV6Parameter)
                         {
                             TestStatus = TestStatusEnum.Failed,
-                            Value = string.Format(Resources.TestParamsResult_DNSResolution_IPv6NotFound)
+                            Value = Resources.TestParamsResult_DNSResolution_IPv6NotFound
                         };
 
                         result.ParamsResult.Add(testParamsResult);

@@ -178,7 +178,7 @@ namespace EVVOLOR.Base.Tests.List
                 var par = new TestParamsResult(IpV6Parameter)
                 {
                     TestStatus = TestStatusEnum.Failed,
-                    Value = string.Format(Resources.TestParamsResult_IPv6IsNotSupported)
+                    Value = Resources.TestParamsResult_IPv6IsNotSupported
                 };
                 res.TestStatus = TestStatusEnum.Failed;
                 res.ParamsResult.Add(par);
@@ -191,7 +191,7 @@ namespace EVVOLOR.Base.Tests.List
                 var par = new TestParamsResult(IpV4Parameter)
                 {
                     TestStatus = TestStatusEnum.Failed,
-                    Value = string.Format(Resources.TestParamsResult_IPv4IsNotSupported)
+                    Value = Resources.TestParamsResult_IPv4IsNotSupported
                 };
                 res.TestStatus = TestStatusEnum.Failed;
                 res.ParamsResult.Add(par);

@@ -142,7 +142,7 @@ namespace EVVOLOR.Base.Tests.List
                 TestParamsResult ipv6NotSupported = new TestParamsResult(IpV6Parameter)
                 {
                     TestStatus = TestStatusEnum.Failed,
-                    Value = string.Format(Resources.TestParamsResult_IPv6IsNotSupported)
+                    Value = Resources.TestParamsResult_IPv6IsNotSupported
                 };
                 result.TestStatus = TestStatusEnum.Failed;
                 result.ParamsResult.Add(ipv6NotSupported);
@@ -154,7 +154,7 @@ namespace EVVOLOR.Base.Tests.List
                 TestParamsResult ipv4NotSupported = new TestParamsResult(IpV4Parameter)
                 {
                     TestStatus = TestStatusEnum.Failed,
-                    Value = string.Format(Resources.TestParamsResult_IPv4IsNotSupported)
+                    Value = Resources.TestParamsResult_IPv4IsNotSupported
                 };
                 result.TestStatus = TestStatusEnum.Failed;
                 result.ParamsResult.Add(ipv4NotSupported);
